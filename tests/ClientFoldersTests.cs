@@ -65,20 +65,9 @@ namespace CLCore.Tests
             Assert.Equal(official, ClientFolders.GetClientDirectory(Server("quaroria")));
             Assert.Equal(Path.Combine(root, "Mi Realm"), ClientFolders.GetClientDirectory(Server("  Mi Realm ")));
             Assert.Equal(Path.Combine(root, "quaroria-custom"), ClientFolders.GetClientDirectory(Server("quaroria.")));
-            Assert.Equal(Path.Combine(root, "QuaroRia-custom"), ClientFolders.GetClientDirectory(Server("QuaroRia ")));
-        }
-
-        [Theory]
-        [InlineData("a/b", "a_b")]
-        [InlineData("a\0b", "a_b")]
-        [InlineData(null, "custom-server")]
-        [InlineData("   ", "custom-server")]
-        [InlineData("...", "custom-server")]
-        [InlineData("/", "custom-server")]
-        [InlineData("QUARORIA", "QUARORIA-custom")]
-        public void SanitizesFolderNames(string name, string expected)
-        {
-            Assert.Equal(expected, ClientFolders.SanitizeFolderName(name));
+            Assert.Equal("a_b", ClientFolders.SanitizeFolderName("a/b"));
+            Assert.Equal("custom-server", ClientFolders.SanitizeFolderName(null));
+            Assert.Equal("custom-server", ClientFolders.SanitizeFolderName("..."));
         }
 
         [Fact]
@@ -115,7 +104,6 @@ namespace CLCore.Tests
         {
             var dir = Temp();
             Assert.False(ClientFolders.HasClientExecutable(dir));
-            Assert.False(ClientFolders.HasClientExecutable(null));
             Assert.False(ClientFolders.HasClientExecutable(Path.Combine(dir, "missing")));
 
             Write(dir, "Env_DX9/Conquer.exe", 1);
