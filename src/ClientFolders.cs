@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -48,7 +49,7 @@ namespace CLCore.Updater
                 return "custom-server";
 
             var invalid = Path.GetInvalidFileNameChars();
-            var builder = new System.Text.StringBuilder(serverName.Trim().Length);
+            var builder = new StringBuilder(serverName.Trim().Length);
             foreach (var ch in serverName.Trim())
             {
                 if (invalid.Contains(ch))
@@ -330,9 +331,9 @@ namespace CLCore.Updater
             return null;
         }
 
-        public static System.Collections.Generic.IEnumerable<string> EnumerateClientRoots()
+        public static IEnumerable<string> EnumerateClientRoots()
         {
-            var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Order sets priority: the configured path, then the official folder, the launcher
             // root and the working directory; duplicates after normalization are yielded once.
             var candidates = new[]
@@ -371,7 +372,7 @@ namespace CLCore.Updater
                 "Servers.dat", "settings.ini", "client.version", ".client-index.json",
             };
 
-            var keepAtRoot = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            var keepAtRoot = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 "ConquerLoader.exe", "Plugins", "CLHook.dll", "CLHook.ini", "COHook.dll",
                 "ConquerCipherHook.dll", "COFlashFixer.dll", "TQAnp.dll", "LoaderConfig.json",
