@@ -227,8 +227,8 @@ namespace CLCore.Updater
             CancellationToken cancellation)
         {
             var buffer = new byte[256 * 1024];
-            using (var input = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read, 262144, FileOptions.SequentialScan))
-            using (var output = new FileStream(destFile, FileMode.Create, FileAccess.Write, FileShare.None, 262144, FileOptions.SequentialScan))
+            using (var input = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read, buffer.Length, FileOptions.SequentialScan))
+            using (var output = new FileStream(destFile, FileMode.Create, FileAccess.Write, FileShare.None, buffer.Length, FileOptions.SequentialScan))
             {
                 int read;
                 while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
