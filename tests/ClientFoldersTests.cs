@@ -52,7 +52,7 @@ namespace CLCore.Tests
             return new ServerConfiguration { ServerName = name, ExecutableName = exe };
         }
 
-        private class Collect : IProgress<CloneProgress>
+        private class ProgressRecorder : IProgress<CloneProgress>
         {
             public readonly List<CloneProgress> Reports = new List<CloneProgress>();
             public void Report(CloneProgress value) { Reports.Add(value); }
@@ -127,7 +127,7 @@ namespace CLCore.Tests
             Write(destination, "stale.txt", 1);
 
             Assert.Equal(3000 + 2 * 1024 * 1024, ClientFolders.EstimateDirectorySize(source));
-            var progress = new Collect();
+            var progress = new ProgressRecorder();
             ClientFolders.CloneClientDirectory(source, destination, progress, CancellationToken.None);
 
             var last = progress.Reports[progress.Reports.Count - 1];

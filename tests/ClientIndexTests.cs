@@ -19,7 +19,7 @@ namespace CLCore.Tests
             Directory.Delete(dir, recursive: true);
         }
 
-        private FileInfo File3()
+        private FileInfo ThreeByteFile()
         {
             var path = Path.Combine(dir, "a.dds");
             File.WriteAllBytes(path, new byte[3]);
@@ -30,7 +30,7 @@ namespace CLCore.Tests
         public void FindsOneEntryUnderEverySpellingOfAPath()
         {
             var index = new ClientIndex();
-            index.Record(@"data\main\a.dds", File3(), "abc");
+            index.Record(@"data\main\a.dds", ThreeByteFile(), "abc");
             Assert.Equal(3, index.Find("./data/main/a.dds").Size);
             Assert.Equal("abc", index.Find("Data//Main/A.DDS").Sha256);
             Assert.Null(index.Find("data/main/b.dds"));
@@ -44,9 +44,9 @@ namespace CLCore.Tests
         public void SavesAndLoadsTheIndex()
         {
             var index = new ClientIndex { Version = "1.2" };
-            index.Record("data/main/a.dds", File3(), "old");
+            index.Record("data/main/a.dds", ThreeByteFile(), "old");
             index.Save(dir);
-            index.Record("data/main/a.dds", File3(), "new");
+            index.Record("data/main/a.dds", ThreeByteFile(), "new");
             index.Save(dir);
 
             Assert.True(File.Exists(Path.Combine(dir, "QuaroRia.update.json")));
